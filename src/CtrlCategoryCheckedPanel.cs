@@ -3,13 +3,10 @@ using Microsoft.Extensions.Logging;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Windows.Forms;
-using PELDEBEX.Client.Framework;
 using PELDEBEX.Client.Framework.Business;
-using PELDEBEX.Client.Framework.Entity;
 using PELDEBEX.Client.Framework.Entity.TreeViewPanel;
 using PELDEBEX.Utils.Common;
 using PELDEBEX.ServerCluster.Object;
-using PELDEBEX.Client.Access.Cache;
 using PELDEBEX.Client.Access.Cache.Shared;
 using System.Linq;
 namespace PELDEBEX.Client.Entity
@@ -92,13 +89,13 @@ namespace PELDEBEX.Client.Entity
 
                 var relationEntityIds = EntityRelationDB.ListAllIds(
                     parentEntity.EntityType, parentEntity.Id,
-                    EntityType.category, EntityRelationType.Normal);
+                    EntityType.Category, EntityRelationType.Normal);
 
                 List<IEntityItem> entityItemList = new List<IEntityItem>();
                 for (int i = 0; i < relationEntityIds.Length; i++)
                 {
                     var item =
-                        CommonDB.GetEntityItem(new PELDEBEX.ServerCluster.Object.Entity(EntityType.category, relationEntityIds[i]));
+                        CommonDB.GetEntityItem(new PELDEBEX.ServerCluster.Object.Entity(EntityType.Category, relationEntityIds[i]));
                     // An id whose category is no longer in the cache is skipped, so the array can
                     // be shorter than the relation ids.
                     if (item != null)

@@ -4,12 +4,10 @@ using System.Windows.Forms;
 using PELDEBEX.Client.Framework;
 using PELDEBEX.Client.Framework.Attributes;
 using PELDEBEX.Client.Framework.Business;
-using PELDEBEX.Client.Framework.Entity.EntityPanel;
 using PELDEBEX.Client.Framework.Entity.EntityPanel.EventArgs;
 using PELDEBEX.Client.Language;
 using PELDEBEX.Client.Config;
 using PELDEBEX.ServerCluster.Object;
-using PELDEBEX.Client.Access.Cache;
 using PELDEBEX.Client.Access.Cache.Shared;
 
 namespace PELDEBEX.Client.Entity
@@ -56,7 +54,7 @@ namespace PELDEBEX.Client.Entity
             base.RegisterHandlers();
             // Opening the dialog loads the full category tree, then ticks the categories the
             // selected item already has.
-            AddSupportedAction(Framework.Action_ClientType.ActionSelectIf, __DisplayCategory, false);
+            AddSupportedAction(Framework.Actions.ActionClientType.ActionSelectIf, __DisplayCategory, false);
             AddSupportedAction(PELDEBEX.Client.Framework.Actions.ActionClientType.ActionSetIf, __DisplayCategorySetIf, false); 
         }
 
@@ -73,7 +71,7 @@ namespace PELDEBEX.Client.Entity
                 {
                     // Entities of other types are ignored; only categories can appear in this
                     // tree.
-                    if (entity.EntityType == EntityType.category)
+                    if (entity.EntityType == EntityType.Category)
                     {
                         // The cache lookup is not null-checked here, so a category missing from
                         // the cache adds a null entry to the list passed to SelectItems.

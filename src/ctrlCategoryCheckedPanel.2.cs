@@ -4,12 +4,12 @@ namespace PELDEBEX.Client.Entity
     using System.Collections.Generic;
     using PELDEBEX.Client.Access.Cache.Shared;
     using PELDEBEX.Client.Framework.Business;
-    using PELDEBEX.ServerCluster.Common;
+    using PELDEBEX.ServerCluster.Object;
 
     /// <summary>
     /// 类别选择控件
     /// </summary>
-    public class ctrlCategoryCheckedPanel : ctrlTreeListPanel
+    public class ctrlCategoryCheckedPanel : Framework.Entity.TreeViewPanel.CtrlTreeListPanel
     {
         #region Fields
         private static readonly log4net.ILog mLog = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
@@ -95,11 +95,11 @@ namespace PELDEBEX.Client.Entity
                 ifEnabled = true;
 
                 // part categories
-                Guid[] categoryIds = EntityRelationDB.ListAllIds(parentEntity.EntityType, parentEntity.Id, PELDEBEX.ServerCluster.Common.EntityType.Category, EntityRelationType.EE_KR__PARENT_CHILD);
+                Guid[] categoryIds = EntityRelationDB.ListAllIds(parentEntity.EntityType, parentEntity.Id, PELDEBEX.ServerCluster.Object.EntityType.Category, EntityRelationType.EE_KR__PARENT_CHILD);
                 List<IEntityItem> allCategory = new List<IEntityItem>();
                 for (int i = 0; i < categoryIds.Length; i++)
                 {
-                    IEntityItem category = CommonDB.GetEntityItem(new EntityBase(EntityType.Category, categoryIds[i]));
+                    IEntityItem category = CommonDB.GetEntityItem(new PELDEBEX.ServerCluster.Object.Entity(EntityType.Category, categoryIds[i]));
                     // Ids that no longer resolve to an entity are skipped, so the result can hold
                     // fewer items than there are ids.
                     if (category != null) allCategory.Add(category);

@@ -10,7 +10,7 @@ using PELDEBEX.Client.Framework.Business;
 using PELDEBEX.Client.Language;
 using PELDEBEX.Library.FormLibrary;
 using PELDEBEX.ServerCluster.Client;
-using PELDEBEX.ServerCluster.Common;
+using PELDEBEX.ServerCluster.Object;
 using PELDEBEX.ServerCluster.Entity;
 
 namespace PELDEBEX.Client.Entity
@@ -19,7 +19,7 @@ namespace PELDEBEX.Client.Entity
     /// A treelist panel displaying the category structure.
     /// Optionally displays which entities belong to which categories.
     /// </summary>
-    public class ctrlCategoryTreeListPanel : ctrlTreeListPanel
+    public class ctrlCategoryTreeListPanel : Framework.Entity.TreeViewPanel.CtrlTreeListPanel
     {
         private static readonly ILog m_logger = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
@@ -107,7 +107,7 @@ namespace PELDEBEX.Client.Entity
                 List<IEntityItem> itemList = new List<IEntityItem>();
                 for (int index = 0; index < targetIds.Length; index++)
                 {
-                    IEntityItem item = CommonDB.GetEntityItem(new EntityBase(EntityType.Unknown, targetIds[index]));
+                    IEntityItem item = CommonDB.GetEntityItem(new PELDEBEX.ServerCluster.Object.Entity(EntityType.Unknown, targetIds[index]));
                     if (item != null)
                         itemList.Add(item);
                 }
