@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Crownwood.DotNetMagic.Controls;
 using DevExpress.XtraBars;
-using DevExpress.XtraTreeList.Nodes;
 using Microsoft.Extensions.Logging;
 using PELDEBEX.Client.Access.Cache;
 using PELDEBEX.Client.Access.Proxy;
@@ -37,6 +36,7 @@ using PELDEBEX.ServerCluster.Module;
 using PELDEBEX.ServerCluster.Object;
 using ObjectEntity = PELDEBEX.ServerCluster.Object.Entity;
 using ClientEntity = PELDEBEX.Library.ClientLibrary.Entity;
+using Shared = PELDEBEX.Client.Access.Cache.Shared;
 
 namespace PELDEBEX.Client.Entity
 {

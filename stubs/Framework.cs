@@ -12,6 +12,8 @@ using Microsoft.Extensions.Logging;
 using PELDEBEX.Client.Access.Proxy;
 using PELDEBEX.Client.Framework.Attributes;
 using PELDEBEX.Client.Framework.Business;
+using PELDEBEX.Client.Framework.Entity.EntityPanel.Types;
+using PELDEBEX.ServerCluster.Object;
 
 namespace PELDEBEX.Client.Framework.Entity.TreeViewPanel
 {
@@ -28,6 +30,14 @@ namespace PELDEBEX.Client.Framework.Entity.TreeViewPanel
         private bool _checkEnabled = true;
 
         public IItemTree BindItemTree { get; private set; }
+        public IEntityItem ParentEntity { get; internal set; }
+        public bool IfChecking { get; set; }
+        public Color SelectedNoFocusBackColor { get; set; }
+        public Color CheckedBackColor { get; set; } = SystemColors.Highlight;
+        public List<TreeNode> SelectedNodes => SelectedNode == null ? new List<TreeNode>() : new List<TreeNode> { SelectedNode };
+        public IEntityItem[] SelectedEntities => SelectedNodes.Cast<IEntityItem>().ToArray();
+        public event EntitiesEventHandler OpenEntities;
+        public event EntitiesEventHandler DeleteEntities;
         public IEntityItem[] CheckedItems => _checked.ToArray();
         public IEntityItem[] AddedCheckedItems => _added.ToArray();
         public IEntityItem[] RemovedCheckedItems => _removed.ToArray();
@@ -44,6 +54,55 @@ namespace PELDEBEX.Client.Framework.Entity.TreeViewPanel
             Nodes.Add(tree.Root);
             ExpandAll();
             Tick(checkedItems);
+        }
+
+        /// <summary>The item's node, or null.</summary>
+        public TreeNode UpdateItem(IEntityItem item) => ItemNodes.Find(Nodes, item.Id);
+
+        /// <summary>Adds the item's node under the parent's; null where the parent isn't shown or the item is.</summary>
+        public TreeNode AddItem(IEntityItem item, IEntityItem parent)
+        {
+            var parentNode = parent == null ? null : ItemNodes.Find(Nodes, parent.Id);
+            if (parentNode == null || ItemNodes.Find(Nodes, item.Id) != null)
+                return null;
+            parentNode.Nodes.Add((Node)item);
+            return (Node)item;
+        }
+
+        public bool RemoveItem(IEntityItem item)
+        {
+            var node = ItemNodes.Find(Nodes, item.Id);
+            node?.Remove();
+            return node != null;
+        }
+
+        /// <summary>Ticks or unticks the item's node as a user would, raising the check events.</summary>
+        public void CheckItem(IEntityItem item, bool ifCheck)
+        {
+            var node = item == null ? null : ItemNodes.Find(Nodes, item.Id);
+            if (node != null)
+                node.Checked = ifCheck;
+        }
+
+        internal Func<StartDragEventArgs, DataObject> DragData;
+
+        protected override void OnNodeDrag(StartDragEventArgs e)
+        {
+            e.Object = DragData?.Invoke(e) ?? e.Object;
+        }
+
+        protected override void OnDoubleClick(System.EventArgs e)
+        {
+            base.OnDoubleClick(e);
+            if (SelectedNode != null)
+                OpenEntities?.Invoke(this, Parent as ISinglePanel, new[] { ParentEntity }, (IEntityItem)SelectedNode, default, null);
+        }
+
+        protected override void OnKeyDown(KeyEventArgs e)
+        {
+            base.OnKeyDown(e);
+            if (e.KeyCode == Keys.Delete && SelectedNode != null)
+                DeleteEntities?.Invoke(this, Parent as ISinglePanel, new[] { ParentEntity }, (IEntityItem)SelectedNode, default, null);
         }
 
         /// <summary>Ticks the items' nodes as loaded state, raising no check event.</summary>
@@ -95,6 +154,9 @@ namespace PELDEBEX.Client.Framework.Entity.TreeViewPanel
         }
     }
 
+    public delegate void EntitiesEventHandler(object sender, ISinglePanel panel, IList<IEntityItem> parentEntities,
+        IEntityItem selectedEntity, ItemType itemType, Item item);
+
     /// <summary>A panel with a checkable tree of items that its subclass loads and ticks.</summary>
     public abstract class CtrlTreeListPanel : UserControl
     {
@@ -127,6 +189,29 @@ namespace PELDEBEX.Client.Framework.Entity.TreeViewPanel
 
 namespace PELDEBEX.Client.Framework
 {
+    /// <summary>The host of the panels: it hears their selection and item states.</summary>
+    public interface IMultiPanel
+    {
+        void SelectedEntitiesChanged(ISinglePanel panel, IEntityItem[] selectedEntities);
+        void ItemStateChanged(object sender, Dictionary<ItemButtonType, bool> itemStates);
+    }
+
+    public interface ISinglePanel
+    {
+        EntityType PanelEntityType { get; }
+    }
+
+    public interface IMultiSelect
+    {
+        bool IsAllowMultiSelect { get; set; }
+        IList<IEntityItem> InitialSelectList { get; set; }
+    }
+
+    /// <summary>An item of a list (a document, a note...) that an entity event may carry.</summary>
+    public class Item
+    {
+    }
+
     public delegate EventArgs ActionHandler(string key, object sender, EventArgs args);
 
     /// <summary>A module's form: actions registered by key and performed by the client.</summary>
@@ -148,7 +233,7 @@ namespace PELDEBEX.Client.Framework
             return _actions[key](key, sender, args);
         }
 
-        public DialogResult ShowUI(bool modal, IWin32Window owner, bool ifActivate)
+        public virtual DialogResult ShowUI(bool modal, IWin32Window owner, bool ifActivate)
         {
             if (modal)
                 return ShowDialog(owner);
@@ -239,12 +324,22 @@ namespace PELDEBEX.Client.Framework.ModuleMetaData
 
         public BaseForm CreateModule() => CreateModule(false);
 
+
         /// <summary>A new instance of the module; quiet gives null where it can't be created.</summary>
         public BaseForm CreateModule(bool quiet)
         {
             if (_type == null)
                 return quiet ? null : throw new InvalidOperationException("No module " + _name);
             return (BaseForm)Activator.CreateInstance(_type);
+        }
+    }
+
+    public static class Actions
+    {
+        /// <summary>Creates the module and performs the action on it.</summary>
+        public static System.EventArgs PerformAction(string module, string action, object sender, System.EventArgs args)
+        {
+            return ModuleInfoCollection.InstanceOf()[module].CreateModule().PerformAction(action, sender, args);
         }
     }
 }
@@ -273,6 +368,40 @@ namespace PELDEBEX.Client.Framework.Entity.EntityPanel.Types
         Note,
         BulkEmail,
         BulkSMS
+    }
+
+    public enum ItemButtonType
+    {
+        Category,
+        EditCategory,
+        Remove,
+        NewBulkEmail,
+        NewBulkSMS,
+        NewNote,
+        NewContact,
+        BulkEmailAnalytics,
+        Account,
+        Contact,
+        File,
+        NewEmail,
+        NewSMS,
+        NewAppointment,
+        NewTask,
+        NewPhoneCall
+    }
+
+    /// <summary>The menus a panel offers for its parent and selection.</summary>
+    public class PanelMenus
+    {
+        public bool Add { get; set; }
+        public bool NewNote { get; set; }
+        public bool NewBulkEmail { get; set; }
+        public bool NewBulkSMS { get; set; }
+        public bool Edit { get; set; }
+        public bool Delete { get; set; }
+        public bool BulkEmailAnalytics { get; set; }
+        public bool Paste { get; set; }
+        public bool PasteSpecial { get; set; }
     }
 }
 
@@ -329,7 +458,7 @@ namespace PELDEBEX.Client.Icon
     }
 }
 
-namespace PELDEBEX.Client.Global
+namespace PELDEBEX.ServerCluster.License
 {
     public enum ClientFeatureType
     {
@@ -338,6 +467,11 @@ namespace PELDEBEX.Client.Global
         BulkEmail,
         BulkEmailAnalytics
     }
+}
+
+namespace PELDEBEX.Client.Global
+{
+    using PELDEBEX.ServerCluster.License;
 
     public static class Global
     {

@@ -8,9 +8,9 @@ using System.Linq;
 using PELDEBEX.Client.Access.Cache;
 using Shared = PELDEBEX.Client.Access.Cache.Shared;
 using PELDEBEX.Client.Framework.Business;
-using PELDEBEX.Client.Global;
 using PELDEBEX.ServerCluster.CustomException;
 using PELDEBEX.ServerCluster.Entity;
+using PELDEBEX.ServerCluster.License;
 using PELDEBEX.ServerCluster.Object;
 
 namespace PELDEBEX.ServerCluster.Client
