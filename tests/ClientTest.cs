@@ -4,6 +4,8 @@ using System.Linq;
 using System.Windows.Forms;
 using PELDEBEX.Client.Access.Proxy;
 using PELDEBEX.Client.Framework.Business;
+using PELDEBEX.Client.Framework;
+using PELDEBEX.Library.ClientLibrary;
 using PELDEBEX.Library.FormLibrary;
 using PELDEBEX.ServerCluster.Client;
 using PELDEBEX.ServerCluster.Object;
@@ -42,6 +44,8 @@ namespace PELDEBEX.Client.Entity.Tests
                          Framework.Entity.EntityPanel.Types.ItemType.BulkSMS })
                 foreach (AccessRight right in Enum.GetValues(typeof(AccessRight)))
                     Server.Rights.Add((type, right));
+            ItemAction.Asked.Clear();
+            HostModule.Performed.Clear();
             PELDEBEXMessageBox.User = (text, caption, buttons) =>
             {
                 Messages.Add(text);
