@@ -74,6 +74,13 @@ namespace PELDEBEX.Client.Framework.DragDrop
         }
 
         private static readonly Dictionary<Control, List<Registration>> Registry = new Dictionary<Control, List<Registration>>();
+        private static IDataObject _clipboard;
+
+        /// <summary>
+        /// The client's copy or cut of items: they go on the client's clipboard (Mono's system clipboard
+        /// does not carry objects).
+        /// </summary>
+        public static void SetClipBoardObject(object item) => _clipboard = new DataObject(item);
 
         public static void AddSupportedDrop(Control control, Type type, int priority, string name, string pluralName,
             DropEffectHandler effect, DropHandler drop) => Add(control, type, null, name, pluralName, effect, drop);
@@ -130,18 +137,19 @@ namespace PELDEBEX.Client.Framework.DragDrop
             var item = Find(control, e.Data, out var registrations);
             if (item == null)
                 return;
-            // A drop that moves is a Cut where one is registered.
-            var registration = (e.Effect == DragDropEffects.Move ? For(registrations, DragDropAction.Cut) : null) ??
-                               For(registrations, null) ?? registrations.First();
+            // The drop's effect picks the action: Move a Cut, Link a Paste, Copy a Copy, else the default.
+            var action = e.Effect == DragDropEffects.Move ? DragDropAction.Cut : e.Effect == DragDropEffects.Link ? DragDropAction.Paste :
+                e.Effect == DragDropEffects.Copy ? DragDropAction.Copy : (DragDropAction?)null;
+            var registration = For(registrations, action) ?? registrations.First();
             registration.Drop(item, ParamAt(control, e));
         }
 
-        public static object GetClipBoardObject(Control control, IDragParam param) => Find(control, Clipboard.GetDataObject(), out _);
+        public static object GetClipBoardObject(Control control, IDragParam param) => Find(control, _clipboard, out _);
 
         /// <summary>Names what a paste would drop here, or null where nothing can be.</summary>
         public static string GetPasteText(Control control, IDragParam param)
         {
-            var item = Find(control, Clipboard.GetDataObject(), out var registrations);
+            var item = Find(control, _clipboard, out var registrations);
             var registration = For(registrations, null) ?? registrations.FirstOrDefault();
             if (item == null || param.Count != 1 || registration.Effect(item, param) == DragDropEffects.None)
                 return null;
@@ -155,7 +163,7 @@ namespace PELDEBEX.Client.Framework.DragDrop
 
         private static void DoDrop(Control control, IDragParam param, DragDropAction? action)
         {
-            var item = Find(control, Clipboard.GetDataObject(), out var registrations);
+            var item = Find(control, _clipboard, out var registrations);
             var registration = For(registrations, action);
             if (item != null && registration != null && param.Count == 1)
                 registration.Drop(item, param);

@@ -18,13 +18,13 @@ using Xunit;
 namespace PELDEBEX.Client.Entity.Tests
 {
     /// <summary>CtrlCategoryPanel as the client joins it: on a shown main form that is its parent panel.</summary>
-    public class CategoryPanelTests : ClientTest, IMultiPanel
+    public abstract class PanelTest : ClientTest, IMultiPanel
     {
         private readonly Form _main = new Form();
         protected CtrlCategoryPanel Panel;
         protected Dictionary<ItemButtonType, bool> States;
 
-        public CategoryPanelTests()
+        protected PanelTest()
         {
             Server.Features.UnionWith((ClientFeatureType[])Enum.GetValues(typeof(ClientFeatureType)));
             Global.Global.FrmMain = _main;
@@ -68,6 +68,27 @@ namespace PELDEBEX.Client.Entity.Tests
             base.Dispose();
         }
 
+        protected string Message(string key, params object[] args) => LanguageService.GetString(key, args);
+
+        /// <summary>Right-clicks the node as a user would: the mouse over it, the context menu opened.</summary>
+        protected ToolStripMenuItem[] Popup(string name)
+        {
+            var tree = Panel.CtrlTreeView;
+            var bounds = Node(tree, name).Bounds;
+            var point = new System.Drawing.Point(bounds.Left + 5, bounds.Top + bounds.Height / 2);
+            Cursor.Position = tree.PointToScreen(point);
+            Pump();
+            tree.ContextMenuStrip.Show(tree, point);
+            Pump();
+            var items = tree.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().ToArray();
+            tree.ContextMenuStrip.Close();
+            return items;
+        }
+
+    }
+
+    public class CategoryPanelTests : PanelTest
+    {
         [Fact]
         public void Show_SortedTree_PrimaryLinksTicked_NoParentDisabled_GroupParentSelection_PaintedOnce()
         {
@@ -100,23 +121,6 @@ namespace PELDEBEX.Client.Entity.Tests
             Pump();
             Assert.Equal(1, painted);
         }
-        private string Message(string key, params object[] args) => LanguageService.GetString(key, args);
-
-        /// <summary>Right-clicks the node as a user would: the mouse over it, the context menu opened.</summary>
-        protected ToolStripMenuItem[] Popup(string name)
-        {
-            var tree = Panel.CtrlTreeView;
-            var bounds = Node(tree, name).Bounds;
-            var point = new System.Drawing.Point(bounds.Left + 5, bounds.Top + bounds.Height / 2);
-            Cursor.Position = tree.PointToScreen(point);
-            Pump();
-            tree.ContextMenuStrip.Show(tree, point);
-            Pump();
-            var items = tree.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().ToArray();
-            tree.ContextMenuStrip.Close();
-            return items;
-        }
-
         [Fact]
         public void Tick_AsksFirst_ThenLinksOrUnlinksTheParent()
         {
