@@ -29,6 +29,7 @@ namespace PELDEBEX.Client.Entity.Tests
             Server.Features.UnionWith((ClientFeatureType[])Enum.GetValues(typeof(ClientFeatureType)));
             Global.Global.FrmMain = _main;
             Panel = new CtrlCategoryPanel(this) { Dock = DockStyle.Fill };
+            Framework.DragDrop.Facade.SetClipBoardObject("plain text");
         }
 
         public void SelectedEntitiesChanged(ISinglePanel panel, IEntityItem[] selectedEntities)
