@@ -171,9 +171,12 @@ namespace PELDEBEX.Client.Access.Cache.Shared
     {
         private static Server Server => Proxy.ServerProvider.Server;
 
-        public static bool IsAuthorized(OwnerEntity owner, AccessRight right) => Server.Rights.Contains((owner.EntityType, right));
+        /// <summary>The login user's right on the entities, or items, of a type that the owner owns: the user's own only.</summary>
+        public static bool IsAuthorized(OwnerEntity owner, AccessRight right) =>
+            owner.OwnerId == Global.Global.LoginUserId && Server.Rights.Contains((owner.EntityType, right));
 
-        public static bool IsAuthorized(OwnerItem owner, AccessRight right) => Server.Rights.Contains((owner.ItemType, right));
+        public static bool IsAuthorized(OwnerItem owner, AccessRight right) =>
+            owner.OwnerId == Global.Global.LoginUserId && Server.Rights.Contains((owner.ItemType, right));
 
         public static bool IsAuthorized(IEntityItem item, AccessRight right) => Server.Rights.Contains((item.EntityType, right));
 

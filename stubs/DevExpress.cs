@@ -102,12 +102,7 @@ namespace DevExpress.XtraBars
     {
         public BarManagerCategory(string name, Guid guid)
         {
-            Name = name;
-            Guid = guid;
         }
-
-        public string Name { get; }
-        public Guid Guid { get; }
     }
 
     public class BarManager : Component, ISupportInitialize

@@ -198,7 +198,6 @@ namespace PELDEBEX.Client.Framework
 
     public interface ISinglePanel
     {
-        EntityType PanelEntityType { get; }
     }
 
     public interface IMultiSelect
@@ -351,11 +350,9 @@ namespace PELDEBEX.Client.Framework.Entity.EntityPanel.EventArgs
         public EntityPanelArgs(IList<ServerCluster.Object.Entity> entities, IEntityItem parentEntity)
         {
             Entities = entities;
-            ParentEntity = parentEntity;
         }
 
         public IList<ServerCluster.Object.Entity> Entities { get; }
-        public IEntityItem ParentEntity { get; }
     }
 }
 

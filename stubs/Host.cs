@@ -79,7 +79,6 @@ namespace PELDEBEX.Client.Framework
         }
 
         public string Action { get; private set; }
-        public object Sender { get; private set; }
         public EventArgs Args { get; private set; }
         public bool Shown { get; private set; }
 
@@ -92,7 +91,6 @@ namespace PELDEBEX.Client.Framework
         private EventArgs Perform(string key, object sender, EventArgs args)
         {
             Action = key;
-            Sender = sender;
             Args = args;
             Text = GetType().Name + ": " + key;
             Performed.Add(this);
