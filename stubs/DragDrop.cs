@@ -197,23 +197,11 @@ namespace PELDEBEX.Client.Framework.Windows.DragItems
     /// <summary>Attachments dragged out of Outlook.</summary>
     public class OutlookAttachmentDragItem
     {
-        public OutlookAttachmentDragItem(params string[] fileNames)
-        {
-            FileNames = fileNames;
-        }
-
-        public string[] FileNames { get; }
     }
 
     /// <summary>Files dragged from the Windows shell.</summary>
     public class OleFileDragItem
     {
-        public OleFileDragItem(params string[] fileNames)
-        {
-            FileNames = fileNames;
-        }
-
-        public string[] FileNames { get; }
     }
 }
 
@@ -265,11 +253,5 @@ namespace PELDEBEX.Client.Framework.Scan.LogPanel.EventArgs
     /// <summary>A new scan from the scan log.</summary>
     public class NewScanEventArgs : System.EventArgs
     {
-        public NewScanEventArgs(string fileName)
-        {
-            FileName = fileName;
-        }
-
-        public string FileName { get; }
     }
 }

@@ -32,14 +32,6 @@ namespace PELDEBEX.ServerCluster.Document
     /// <summary>A document of the document depot.</summary>
     public class DepotItem
     {
-        public DepotItem(Guid id, string name)
-        {
-            Id = id;
-            Name = name;
-        }
-
-        public Guid Id { get; }
-        public string Name { get; }
     }
 }
 

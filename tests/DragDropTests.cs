@@ -129,7 +129,7 @@ namespace PELDEBEX.Client.Entity.Tests
         public void DocumentsNotesAndScans_DroppedOrPasted_ReachTheirModules_WithEffectsFromTheDrag()
         {
             Load(Contact);
-            var document = new DragItem<DepotItem>(new[] { new DepotItem(Guid.NewGuid(), "Offer.pdf") }, DragDropAction.Copy | DragDropAction.Cut);
+            var document = new DragItem<DepotItem>(new[] { new DepotItem() }, DragDropAction.Copy | DragDropAction.Cut);
             var note = new DragItem<NoteListView>(new[] { new NoteListView() }, DragDropAction.Paste | DragDropAction.Cut);
 
             Assert.Equal(DragDropEffects.Move | DragDropEffects.Copy, Drag(document, "VIP", DragDropEffects.Copy));
@@ -137,10 +137,10 @@ namespace PELDEBEX.Client.Entity.Tests
                 new[] { Module.Action, ((AssociateEventArgs)Module.Args).Data, ((AssociateEventArgs)Module.Args).Target, ((AssociateEventArgs)Module.Args).Caption, Module.Shown });
             Drag(document, "VIP", DragDropEffects.Move);
             Assert.Equal(FollowupAction.MoveDocument, Module.Action);
-            Drag(new OutlookAttachmentDragItem("mail.msg"), "VIP", DragDropEffects.Copy);
+            Drag(new OutlookAttachmentDragItem(), "VIP", DragDropEffects.Copy);
             Assert.Equal(FollowupAction.MoveDocument, Module.Action);
-            Assert.Equal(DragDropEffects.Copy, Drag(new OleFileDragItem("a.txt"), "VIP", DragDropEffects.Copy));
-            Drag(new DragItem<NewScanEventArgs>(new[] { new NewScanEventArgs("scan.tif") }, DragDropAction.Copy), "VIP", DragDropEffects.Link);
+            Assert.Equal(DragDropEffects.Copy, Drag(new OleFileDragItem(), "VIP", DragDropEffects.Copy));
+            Drag(new DragItem<NewScanEventArgs>(new[] { new NewScanEventArgs() }, DragDropAction.Copy), "VIP", DragDropEffects.Link);
             Assert.Equal(new object[] { FollowupAction.MoveDocument, Item(Vip) }, new object[] { Module.Action, ((AssociateEventArgs)Module.Args).Target });
             Assert.Equal(DragDropEffects.Move | DragDropEffects.Link, Drag(note, "VIP", DragDropEffects.Link));
             Assert.Equal(new object[] { FollowupAction.NewNote, DragDropAction.Paste | DragDropAction.Cut, Item(Vip).Entity },
