@@ -12,7 +12,6 @@ using PELDEBEX.Client.Framework.Entity.EntityPanel.EventArgs;
 using PELDEBEX.Client.Framework.Entity.EntityPanel.Types;
 using PELDEBEX.Client.Framework.ModuleMetaData;
 using PELDEBEX.ServerCluster.Client;
-using PELDEBEX.ServerCluster.License;
 using PELDEBEX.ServerCluster.Object;
 
 namespace Example
@@ -43,7 +42,6 @@ namespace Example
             foreach (var type in new object[] { EntityType.Category, EntityType.Contact, ItemType.Note, ItemType.BulkEmail, ItemType.BulkSMS })
                 foreach (AccessRight right in Enum.GetValues(typeof(AccessRight)))
                     server.Rights.Add((type, right));
-            server.Features.UnionWith(new[] { ClientFeatureType.Email, ClientFeatureType.Note, ClientFeatureType.BulkEmail });
             foreach (var category in new[] { customers, vip })
                 server.Relations.Add(new EntityRelationItem(EntityType.Category, category, EntityType.Contact, contact.Id, EntityRelationType.PrimaryLink));
 

@@ -570,6 +570,12 @@ namespace PELDEBEX.Client.Entity
 
         private void OnDropTargetRosterDrop(object e, IDragParam m)
         {
+            var entity = (m as TreeViewParam)?.DestItem?.Entity;
+
+            if (e is not DragItem<RosterListView> dragItem)
+                return;
+
+            Actions.PerformAction(ModuleNames.Roster, FollowupAction.NewRoster, this, new PasteEventArgs<RosterListView>(dragItem, entity));
         }
 
         #endregion

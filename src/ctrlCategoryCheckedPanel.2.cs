@@ -4,12 +4,13 @@ namespace PELDEBEX.Client.Entity
     using System.Collections.Generic;
     using PELDEBEX.Client.Access.Cache.Shared;
     using PELDEBEX.Client.Framework.Business;
+    using PELDEBEX.Client.Framework.Entity.TreeViewPanel;
     using PELDEBEX.ServerCluster.Object;
 
     /// <summary>
     /// 类别选择控件
     /// </summary>
-    public class ctrlCategoryCheckedPanel : Framework.Entity.TreeViewPanel.CtrlTreeListPanel
+    public class ctrlCategoryCheckedPanel : CtrlTreeListPanel
     {
         #region Fields
         private static readonly log4net.ILog mLog = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);

@@ -7,6 +7,7 @@ using PELDEBEX.Client.Access.Cache.Shared;
 using PELDEBEX.Client.Access.Proxy;
 using PELDEBEX.Client.Config;
 using PELDEBEX.Client.Framework.Business;
+using PELDEBEX.Client.Framework.Entity.TreeViewPanel;
 using PELDEBEX.Client.Language;
 using PELDEBEX.Library.FormLibrary;
 using PELDEBEX.ServerCluster.Client;
@@ -19,7 +20,7 @@ namespace PELDEBEX.Client.Entity
     /// A treelist panel displaying the category structure.
     /// Optionally displays which entities belong to which categories.
     /// </summary>
-    public class ctrlCategoryTreeListPanel : Framework.Entity.TreeViewPanel.CtrlTreeListPanel
+    public class ctrlCategoryTreeListPanel : CtrlTreeListPanel
     {
         private static readonly ILog m_logger = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 

@@ -106,6 +106,11 @@ namespace PELDEBEX.Client.Access.Cache.Shared
             return Server.Categories.Values.FirstOrDefault(c => c.ParentId == parentId && c.Name == name)?.Id ?? Guid.Empty;
         }
 
+        /// <summary>A new category of the login user's; the server tells the clients.</summary>
+        public static void Add(string name, Guid parentId) => Server.AddCategory(name, parentId, Global.Global.LoginUserId);
+
+        public static void Rename(Guid id, string name) => Server.RenameCategory(id, name);
+
         public static void Move(object sender, Guid id, Guid toId)
         {
             Server.MoveCategory(id, toId);

@@ -29,7 +29,6 @@ namespace DevExpress.Utils
 
         public Font Font
         {
-            get => _owner.Font;
             set => _owner.Font = value;
         }
 

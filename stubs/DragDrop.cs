@@ -7,6 +7,7 @@ using System.Linq;
 using System.Windows.Forms;
 using PELDEBEX.Client.DragDrop;
 using PELDEBEX.Client.Framework.Business;
+using PELDEBEX.Client.Framework.Main.BusinessPanel.DragItems;
 using PELDEBEX.ServerCluster.Object;
 
 namespace PELDEBEX.Client.DragDrop
@@ -21,7 +22,7 @@ namespace PELDEBEX.Client.DragDrop
 
     public interface IDragItem
     {
-        DragDropAction DragDropAction { get; set; }
+        DragDropAction DragDropAction { get; }
         int Count { get; }
     }
 
@@ -154,14 +155,17 @@ namespace PELDEBEX.Client.Framework.DragDrop
             if (item == null || param.Count != 1 || registration.Effect(item, param) == DragDropEffects.None)
                 return null;
             var count = (item as IDragItem)?.Count ?? 1;
-            return count + " " + (count == 1 ? registration.Name : registration.PluralName);
+            var name = count == 1 ? registration.Name : registration.PluralName;
+            // Entities are registered with no names: they are named by their type.
+            if (name == null && item is EntityDragItem entities)
+                name = Library.ClientLibrary.Entity.GetEntityName(entities.EntityType, true, count != 1);
+            return count + " " + name;
         }
 
-        public static void DoDropAction(Control control, IDragParam param) => DoDrop(control, param, null);
+        /// <summary>A drop with no action is a paste: the Paste registration, else the default one.</summary>
+        public static void DoDropAction(Control control, IDragParam param) => DoDropAction(control, param, DragDropAction.Paste);
 
-        public static void DoDropAction(Control control, IDragParam param, DragDropAction action) => DoDrop(control, param, action);
-
-        private static void DoDrop(Control control, IDragParam param, DragDropAction? action)
+        public static void DoDropAction(Control control, IDragParam param, DragDropAction action)
         {
             var item = Find(control, _clipboard, out var registrations);
             var registration = For(registrations, action);

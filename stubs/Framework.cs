@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using Crownwood.DotNetMagic.Controls;
 using Microsoft.Extensions.Logging;
-using PELDEBEX.Client.Access.Proxy;
 using PELDEBEX.Client.Framework.Attributes;
 using PELDEBEX.Client.Framework.Business;
 using PELDEBEX.Client.Framework.Entity.EntityPanel.Types;
@@ -44,6 +43,7 @@ namespace PELDEBEX.Client.Framework.Entity.TreeViewPanel
 
         internal void Bind(IItemTree tree, bool ifCheck, bool ifEnabled, IEntityItem[] checkedItems)
         {
+            SelectedNode = null;
             Nodes.Clear();
             _checked.Clear();
             _added.Clear();
@@ -59,14 +59,14 @@ namespace PELDEBEX.Client.Framework.Entity.TreeViewPanel
         /// <summary>The item's node, or null.</summary>
         public TreeNode UpdateItem(IEntityItem item) => ItemNodes.Find(Nodes, item.Id);
 
-        /// <summary>Adds the item's node under the parent's; null where the parent isn't shown or the item is.</summary>
+        /// <summary>Adds the item's node under the parent's, in the tree's order; null where the parent isn't shown or the item is.</summary>
         public TreeNode AddItem(IEntityItem item, IEntityItem parent)
         {
             var parentNode = parent == null ? null : ItemNodes.Find(Nodes, parent.Id);
             if (parentNode == null || ItemNodes.Find(Nodes, item.Id) != null)
                 return null;
             parentNode.Nodes.Add((Node)item);
-            return (Node)item;
+            return BindItemTree.MoveItem(item, parent);
         }
 
         public bool RemoveItem(IEntityItem item)
@@ -202,8 +202,6 @@ namespace PELDEBEX.Client.Framework
 
     public interface IMultiSelect
     {
-        bool IsAllowMultiSelect { get; set; }
-        IList<IEntityItem> InitialSelectList { get; set; }
     }
 
     /// <summary>An item of a list (a document, a note...) that an entity event may carry.</summary>
@@ -476,6 +474,7 @@ namespace PELDEBEX.Client.Global
         public static Form FrmMain { get; set; }
         public static bool ShowPortfolioMailingList { get; set; }
 
-        public static bool IsEnabled(ClientFeatureType feature) => ServerProvider.Server.Features.Contains(feature);
+        /// <summary>The client's licence check: this stand-in licenses no feature.</summary>
+        public static bool IsEnabled(ClientFeatureType feature) => false;
     }
 }

@@ -1,11 +1,15 @@
 // Stand-ins for the client program's own parts (not rebuilt): its item forms (ItemAction), the
-// Documents, Note and ContactCenters modules, the bulk email analysis view and the list views
-// that items are dragged from. Each keeps what it was asked, so a run or a test can show it.
+// Documents, Note, Roster and ContactCenters modules, the bulk email analysis view and the list
+// views that items are dragged from. The category form works in its plainest form; the others
+// keep what they were asked, so a run or a test can show it.
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
+using PELDEBEX.Client.Access.Cache.Shared;
 using PELDEBEX.Client.Framework;
 using PELDEBEX.Client.Framework.Attributes;
+using PELDEBEX.Client.Framework.Business;
+using PELDEBEX.Client.Framework.Main.BusinessPanel;
 using PELDEBEX.ServerCluster.Module;
 using PELDEBEX.ServerCluster.Object;
 
@@ -15,6 +19,7 @@ namespace PELDEBEX.ServerCluster.Module
     {
         public const string Documents = "Documents.Modules.DocumentsPanel";
         public const string Note = "Note.Modules.NotePanel";
+        public const string Roster = "Roster.Modules.RosterPanel";
         public const string ContactCenters = "ContactCenters.Modules.ContactCentersPanel";
     }
 }
@@ -27,6 +32,7 @@ namespace PELDEBEX.ServerCluster.Document
         public const string NewDocument = "NewDocument";
         public const string PasteLocalDocument = "PasteLocalDocument";
         public const string NewNote = "NewNote";
+        public const string NewRoster = "NewRoster";
     }
 
     /// <summary>A document of the document depot.</summary>
@@ -114,6 +120,14 @@ namespace PELDEBEX.Client.Framework
         }
     }
 
+    [Module(ModuleNames.Roster)]
+    public class RosterModule : HostModule
+    {
+        public RosterModule() : base(ServerCluster.Document.FollowupAction.NewRoster)
+        {
+        }
+    }
+
     [Module(ModuleNames.ContactCenters)]
     public class ContactCentersModule : HostModule
     {
@@ -130,9 +144,26 @@ namespace PELDEBEX.Library.ClientLibrary
     {
         public static List<(string Action, object Panel)> Asked { get; } = new List<(string, object)>();
 
-        public static void AddItem(object panel) => Asked.Add(("AddItem", panel));
+        /// <summary>New Category: the category form's name, as a category under the panel's selected one.</summary>
+        public static void AddItem(object panel)
+        {
+            var selected = (CategoryItem)((CtrlTreeViewPanel)panel).CtrlTreeView.SelectedNode;
+            var name = FrmCategory.Ask("New Category", string.Empty);
+            if (name != null)
+                CategoryDB.Add(name, selected.CategoryId);
+        }
+
         public static void AddItem(object panel, EntityType type) => Asked.Add(("AddItem " + type, panel));
-        public static void EditItem(object panel) => Asked.Add(("EditItem", panel));
+
+        /// <summary>Edit Category: the panel's selected category takes the category form's name.</summary>
+        public static void EditItem(object panel)
+        {
+            var selected = (CategoryItem)((CtrlTreeViewPanel)panel).CtrlTreeView.SelectedNode;
+            var name = FrmCategory.Ask("Edit Category", selected.CategoryName);
+            if (name != null)
+                CategoryDB.Rename(selected.CategoryId, name);
+        }
+
         public static void NewBulkEmail(object panel) => Asked.Add(("NewBulkEmail", panel));
         public static void NewBulkSMS(object panel) => Asked.Add(("NewBulkSMS", panel));
         public static void NewNote(object panel) => Asked.Add(("NewNote", panel));
@@ -141,5 +172,31 @@ namespace PELDEBEX.Library.ClientLibrary
         public static void NewAppointment(object panel) => Asked.Add(("NewAppointment", panel));
         public static void NewTask(object panel) => Asked.Add(("NewTask", panel));
         public static void NewPhoneCall(object panel) => Asked.Add(("NewPhoneCall", panel));
+    }
+
+    /// <summary>The client's category form: a name box, OK and Cancel.</summary>
+    public class FrmCategory : Form
+    {
+        private readonly TextBox _name = new TextBox { Dock = DockStyle.Top };
+
+        private FrmCategory(string title, string name)
+        {
+            Text = title;
+            _name.Text = name;
+            var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Left };
+            var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Dock = DockStyle.Right };
+            Controls.AddRange(new Control[] { ok, cancel, _name });
+            AcceptButton = ok;
+            CancelButton = cancel;
+            ClientSize = new System.Drawing.Size(240, 60);
+            StartPosition = FormStartPosition.CenterParent;
+        }
+
+        /// <summary>The name the user gives on OK, or null on Cancel.</summary>
+        public static string Ask(string title, string name)
+        {
+            using (var form = new FrmCategory(title, name))
+                return form.ShowDialog(Client.Global.Global.FrmMain) == DialogResult.OK ? form._name.Text : null;
+        }
     }
 }

@@ -27,7 +27,6 @@ namespace PELDEBEX.Client.Language
         {
             { "ProductName", "PELDEBEX" },
             { "Entity.Category", "Category" }, { "Entity.CategoryPlural", "Categories" },
-            { "Entity.CategoryGroup", "Category Group" }, { "Entity.CategoryGroupPlural", "Category Groups" },
             { "Entity.Account", "Account" }, { "Entity.AccountPlural", "Accounts" },
             { "Entity.Contact", "Contact" }, { "Entity.ContactPlural", "Contacts" },
             { "Entity.File", "File" }, { "Entity.FilePlural", "Files" },

@@ -1,6 +1,6 @@
 // Stand-in for the PELDEBEX server (the host's server, not rebuilt): keeps in memory what the
 // client reads and writes - categories (a root, a public one, owners, sharing to users), other
-// entities, relations, the login user's rights, administration permissions and feature flags.
+// entities, relations, the login user's rights and administration permissions.
 // The example or a test fills it; ServerProvider.Server hands it to the client.
 using System;
 using System.Collections.Generic;
@@ -10,7 +10,6 @@ using Shared = PELDEBEX.Client.Access.Cache.Shared;
 using PELDEBEX.Client.Framework.Business;
 using PELDEBEX.ServerCluster.CustomException;
 using PELDEBEX.ServerCluster.Entity;
-using PELDEBEX.ServerCluster.License;
 using PELDEBEX.ServerCluster.Object;
 
 namespace PELDEBEX.ServerCluster.Client
@@ -32,7 +31,6 @@ namespace PELDEBEX.ServerCluster.Client
         /// <summary>The login user's rights, by EntityType or ItemType.</summary>
         public readonly HashSet<(object, AccessRight)> Rights = new HashSet<(object, AccessRight)>();
         public readonly HashSet<Permission> Permissions = new HashSet<Permission>();
-        public readonly HashSet<ClientFeatureType> Features = new HashSet<ClientFeatureType>();
         public bool AllowSystemConfig;
         public Guid RootCategoryId;
         public Guid PublicCategoryId;

@@ -11,7 +11,6 @@ using PELDEBEX.Client.Framework.Entity.EntityPanel.Types;
 using PELDEBEX.Client.Framework.Entity.TreeViewPanel;
 using PELDEBEX.Client.Language;
 using PELDEBEX.Library.ClientLibrary;
-using PELDEBEX.ServerCluster.License;
 using PELDEBEX.ServerCluster.Object;
 using Xunit;
 
@@ -26,7 +25,6 @@ namespace PELDEBEX.Client.Entity.Tests
 
         protected PanelTest()
         {
-            Server.Features.UnionWith((ClientFeatureType[])Enum.GetValues(typeof(ClientFeatureType)));
             Global.Global.FrmMain = _main;
             Panel = new CtrlCategoryPanel(this) { Dock = DockStyle.Fill };
             Framework.DragDrop.Facade.SetClipBoardObject("plain text");
@@ -106,7 +104,10 @@ namespace PELDEBEX.Client.Entity.Tests
             Assert.Equal(new[] { "VIP" }, Ticked(tree));
             Assert.Equal(tree.BindItemTree.IndexRoot, MenuItem("MenuItemAdd").ImageIndex);
 
+            Select("VIP");
             Panel.LoadItems(null, EntityRelationType.PrimaryLink);
+            Assert.Null(tree.SelectedNode);
+            Assert.DoesNotContain(true, States.Values);
             Node(tree, "Public").Checked = true;
             Assert.Empty(Ticked(tree));
 
@@ -207,52 +208,82 @@ namespace PELDEBEX.Client.Entity.Tests
         }
 
         [Fact]
-        public void Menus_FollowPanelMenusRightsFeaturesAndSelection_CaptionsFollowLanguage_ClicksRunTheShownAction()
+        public void Menus_FollowPanelMenusRightsLicenceAndSelection_CaptionsFollowLanguage_ClicksRunTheShownAction()
         {
             var tree = Load(Contact);
 
-            Assert.Equal(new[] { "Edit Category", "New Category", "New Bulk Email for Category", "New Bulk SMS for Category",
-                "New Note for categories", "Remove", "Bulk Email Analytics" }, Popup("VIP").Select(i => i.Text));
+            // The licence check refuses every feature: bulk email, SMS, note and analytics stay hidden.
+            Assert.Equal(new[] { "Edit Category", "New Category", "Remove" }, Popup("VIP").Select(i => i.Text));
             Assert.Equal("VIP", tree.SelectedNode.Text);
-            Assert.True(States[ItemButtonType.EditCategory] && States[ItemButtonType.Remove] && States[ItemButtonType.NewBulkSMS]);
-            Assert.False(States[ItemButtonType.NewContact]);
+            Assert.Equal(new[] { ItemButtonType.Category, ItemButtonType.EditCategory, ItemButtonType.Remove },
+                States.Where(s => s.Value).Select(s => s.Key).ToArray());
+            Assert.Equal(new[] { ItemType.Document }, Panel.GetPanelContentItems());
 
-            Server.Features.Remove(ClientFeatureType.BulkEmail);
-            Server.Rights.Remove((ItemType.Note, AccessRight.Create));
             Server.AllowSystemConfig = true;
             Global.Global.ShowPortfolioMailingList = true;
             Select("All Categories");
-            Assert.Equal(new[] { ItemButtonType.Category, ItemButtonType.NewContact, ItemButtonType.BulkEmailAnalytics },
+            Assert.Equal(new[] { ItemButtonType.Category, ItemButtonType.NewContact },
                 States.Where(s => s.Value).Select(s => s.Key).ToArray());
             Global.Global.ShowPortfolioMailingList = false;
 
             LanguageService.SetLanguage("de", new Dictionary<string, string> { { LanguageConstant.MENU_REMOVE_ITEM, "Entfernen" } });
             Assert.Equal("Entfernen", MenuItem("mniRemove").Caption);
 
+            Select("VIP");
             foreach (var type in new[] { ItemButtonType.Account, ItemButtonType.Contact, ItemButtonType.File, ItemButtonType.NewEmail,
                          ItemButtonType.NewSMS, ItemButtonType.NewAppointment, ItemButtonType.NewTask, ItemButtonType.NewPhoneCall,
-                         ItemButtonType.EditCategory })
+                         ItemButtonType.NewBulkEmail, ItemButtonType.NewBulkSMS, ItemButtonType.NewNote, ItemButtonType.BulkEmailAnalytics })
                 Panel.ClickItem(type);
-            Select("VIP");
-            Panel.ClickItem(ItemButtonType.NewNote);
-            typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tree, new object[] { EventArgs.Empty });
             Answer = DialogResult.No;
             typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tree, new object[] { new KeyEventArgs(Keys.Delete) });
 
             Assert.Equal(new[] { "AddItem Account", "AddItem Contact", "AddItem File", "NewEmail", "NewSMS", "NewAppointment", "NewTask",
-                "NewPhoneCall", "EditItem" }, ItemAction.Asked.Select(a => a.Action));
+                "NewPhoneCall" }, ItemAction.Asked.Select(a => a.Action));
+            Assert.Empty(Views.BulkEmailAnalyses);
             Assert.Equal(Message(LanguageConstant.MSG_REMOVE_ITEM, "category", "VIP"), Messages.Single());
         }
 
-        [Fact]
-        public void NewAndEditCategory_ReachTheItemFormsWithThePanel()
+        /// <summary>Answers the category form when it opens, as a user would: notes its title and name, types the name, clicks the button.</summary>
+        private void AnswerForm(List<string> seen, string name, string button)
         {
-            Load(Contact);
+            var timer = new Timer { Interval = 20 };
+            timer.Tick += (s, e) =>
+            {
+                var form = Application.OpenForms.OfType<FrmCategory>().FirstOrDefault();
+                if (form == null)
+                    return;
+                timer.Dispose();
+                var box = form.Controls.OfType<TextBox>().Single();
+                seen.Add(form.Text + ": " + box.Text);
+                box.Text = name;
+                form.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
+            };
+            timer.Start();
+        }
 
-            Popup("VIP").First(i => i.Text == "New Category").PerformClick();
-            Popup("VIP").First(i => i.Text == "Edit Category").PerformClick();
+        [Fact]
+        public void NewAndEditCategory_OpenTheCategoryForm_OkCreatesUnderOrRenamesTheSelected_CancelChangesNothing()
+        {
+            var tree = Load(Contact);
+            var seen = new List<string>();
 
-            Assert.Equal(new[] { ("AddItem", (object)Panel), ("EditItem", Panel) }, ItemAction.Asked);
+            AnswerForm(seen, "Partners", "OK");
+            Popup("Customers").First(i => i.Text == "New Category").PerformClick();
+            Assert.Equal("Partners", tree.SelectedNode.Text);
+            AnswerForm(seen, "Leads", "Cancel");
+            Panel.ClickItem(ItemButtonType.Category);
+            Select("VIP");
+            AnswerForm(seen, "Wholesale", "OK");
+            Panel.ClickItem(ItemButtonType.EditCategory);
+            AnswerForm(seen, "Lost", "Cancel");
+            typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tree, new object[] { EventArgs.Empty });
+
+            Assert.Equal(new[] { "New Category: ", "New Category: ", "Edit Category: VIP", "Edit Category: Wholesale" }, seen);
+            Assert.Equal("All Categories(Customers(Partners,Prospects,Wholesale),Public,Suppliers)", Shape(tree.Nodes));
+            var partners = Server.Categories.Values.Single(c => c.Name == "Partners");
+            Assert.Equal(new object[] { Customers, Me }, new object[] { partners.ParentId, partners.OwnerId });
+            Assert.Equal("Wholesale", Server.Categories[Vip].Name);
+            Assert.Equal(7, Server.Categories.Count);
         }
 
         [Fact]

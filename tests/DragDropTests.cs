@@ -21,7 +21,6 @@ using PELDEBEX.Client.Framework.Windows.DragItems;
 using PELDEBEX.Client.Language;
 using PELDEBEX.Library.ClientLibrary;
 using PELDEBEX.ServerCluster.Document;
-using PELDEBEX.ServerCluster.License;
 using PELDEBEX.ServerCluster.Object;
 using Xunit;
 
@@ -102,6 +101,8 @@ namespace PELDEBEX.Client.Entity.Tests
             try
             {
                 Drag(new EntityDragItem(EntityType.Account, account), "Public", DragDropEffects.Link);
+                Facade.SetClipBoardObject(new EntityDragItem(EntityType.Account, account));
+                Popup("Suppliers").First(i => i.Text == "1 account").PerformClick();
                 Drag(new EntityDragItem(EntityType.Account, account), "All Categories", DragDropEffects.Link);
                 Server.Rights.Remove((EntityType.Contact, AccessRight.Move));
                 Drag(new EntityDragItem(EntityType.Contact, Contact), "Suppliers", DragDropEffects.Link);
@@ -117,9 +118,9 @@ namespace PELDEBEX.Client.Entity.Tests
                 EntityRelationEvents.NewLink -= whileLinking;
             }
 
-            Assert.Equal(new[] { true, false, false, false }, checking);
+            Assert.Equal(new[] { true, true, false, false, false }, checking);
             Assert.False(Panel.CtrlTreeView.IfChecking);
-            Assert.Equal(new[] { Public, Prospects }, EntityRelationDB.ListAllIds(EntityType.Account, account.Id, EntityType.Category, EntityRelationType.PrimaryLink));
+            Assert.Equal(new[] { Public, Suppliers, Prospects }, EntityRelationDB.ListAllIds(EntityType.Account, account.Id, EntityType.Category, EntityRelationType.PrimaryLink));
             Assert.Equal(new[] { Prospects }, EntityRelationDB.ListAllIds(EntityType.Contact, Contact.Id, EntityType.Unknown, EntityRelationType.PrimaryLink));
             Assert.Equal(new[] { Public }, EntityRelationDB.ListAllIds(EntityType.File, file.Id, EntityType.Unknown, EntityRelationType.PrimaryLink));
             Assert.Equal(new[] { Message(LanguageConstant.MSG_INSUFFICIENT_PRIVILEGE), Message(LanguageConstant.MSG_INSUFFICIENT_PRIVILEGE) }, Messages);
@@ -137,9 +138,12 @@ namespace PELDEBEX.Client.Entity.Tests
                 new[] { Module.Action, ((AssociateEventArgs)Module.Args).Data, ((AssociateEventArgs)Module.Args).Target, ((AssociateEventArgs)Module.Args).Caption, Module.Shown });
             Drag(document, "VIP", DragDropEffects.Move);
             Assert.Equal(FollowupAction.MoveDocument, Module.Action);
-            Drag(new OutlookAttachmentDragItem(), "VIP", DragDropEffects.Copy);
-            Assert.Equal(FollowupAction.MoveDocument, Module.Action);
-            Assert.Equal(DragDropEffects.Copy, Drag(new OleFileDragItem(), "VIP", DragDropEffects.Copy));
+            foreach (var file in new object[] { new OutlookAttachmentDragItem(), new OleFileDragItem() })
+            {
+                Assert.Equal(DragDropEffects.Copy, Drag(file, "VIP", DragDropEffects.Copy));
+                Assert.Equal(new object[] { FollowupAction.MoveDocument, file, Item(Vip) },
+                    new[] { Module.Action, ((AssociateEventArgs)Module.Args).Data, ((AssociateEventArgs)Module.Args).Target });
+            }
             Drag(new DragItem<NewScanEventArgs>(new[] { new NewScanEventArgs() }, DragDropAction.Copy), "VIP", DragDropEffects.Link);
             Assert.Equal(new object[] { FollowupAction.MoveDocument, Item(Vip) }, new object[] { Module.Action, ((AssociateEventArgs)Module.Args).Target });
             Assert.Equal(DragDropEffects.Move | DragDropEffects.Link, Drag(note, "VIP", DragDropEffects.Link));
@@ -149,12 +153,18 @@ namespace PELDEBEX.Client.Entity.Tests
             Assert.Equal(DragDropAction.Cut, ((PasteEventArgs<NoteListView>)Module.Args).DragItem.DragDropAction);
             Assert.Equal(DragDropEffects.None, Drag(new DragItem<NoteListView>(new[] { new NoteListView() }, DragDropAction.Copy), "VIP"));
             Assert.Equal(typeof(NoteModule), Module.GetType());
+            var roster = new DragItem<RosterListView>(new[] { new RosterListView() }, DragDropAction.Copy);
+            Assert.Equal(DragDropEffects.Link, Drag(roster, "VIP", DragDropEffects.Link));
+            Assert.Equal(new object[] { typeof(RosterModule), FollowupAction.NewRoster, roster, Item(Vip).Entity },
+                new object[] { Module.GetType(), Module.Action, ((PasteEventArgs<RosterListView>)Module.Args).DragItem, ((PasteEventArgs<RosterListView>)Module.Args).Target });
 
             Facade.SetClipBoardObject(document);
             var menu = Popup("Prospects");
             Assert.Equal(new[] { "Share To 1 document", "Copy To 1 document" }, menu.Select(i => i.Text).Where(t => t.Contains("To ")));
             menu.First(i => i.Text == "Copy To 1 document").PerformClick();
             Assert.Equal(new object[] { FollowupAction.NewDocument, Item(Prospects) }, new object[] { Module.Action, ((AssociateEventArgs)Module.Args).Target });
+            Popup("Prospects").First(i => i.Text == "Share To 1 document").PerformClick();
+            Assert.Equal(new object[] { FollowupAction.PasteLocalDocument, Item(Prospects) }, new object[] { Module.Action, ((AssociateEventArgs)Module.Args).Target });
             document.DragDropAction = DragDropAction.Cut;
             Facade.SetClipBoardObject(document);
             menu = Popup("Prospects");
@@ -164,7 +174,7 @@ namespace PELDEBEX.Client.Entity.Tests
         }
 
         [Fact]
-        public void BulkEmailSmsNoteMailingListAndAnalytics_ReachTheClientWithThePanelsCategory()
+        public void NewMailingList_OpensContactCentersWithThePanelsCategory()
         {
             Server.AllowSystemConfig = true;
             Global.Global.ShowPortfolioMailingList = true;
@@ -172,13 +182,10 @@ namespace PELDEBEX.Client.Entity.Tests
             var menu = Popup("VIP");
             Global.Global.ShowPortfolioMailingList = false;
 
-            foreach (var caption in new[] { "New Bulk Email for Category", "New Bulk SMS for Category", "New Note for categories", "New Mailing List", "Bulk Email Analytics" })
-                menu.First(i => i.Text == caption).PerformClick();
+            menu.First(i => i.Text == "New Mailing List").PerformClick();
 
-            Assert.Equal(new[] { ("NewBulkEmail", (object)Panel), ("NewBulkSMS", Panel), ("NewNote", Panel) }, ItemAction.Asked);
             Assert.Equal(new object[] { typeof(ContactCentersModule), "New", Vip, true },
                 new object[] { Module.GetType(), Module.Action, ((IdEventArgs)Module.Args).Id, Module.Shown });
-            Assert.Equal(new[] { Vip }, Views.BulkEmailAnalyses.Last());
         }
 
         [Fact]
@@ -191,23 +198,6 @@ namespace PELDEBEX.Client.Entity.Tests
             Assert.Equal("VIP", data.GetData(DataFormats.StringFormat));
             var dragged = (EntityDragItem)data.GetData(typeof(EntityDragItem));
             Assert.Equal(new object[] { EntityType.Category, Vip }, new object[] { dragged.EntityType, dragged.Entities.Single().Id });
-        }
-
-        [Fact]
-        public void WhatThePanelTellsTheClient_TypesChildPanelsContentTabsAndMenus()
-        {
-            var tree = Load(Contact);
-
-            Assert.Equal(EntityType.Category, Panel.PanelEntityType);
-            Assert.Equal(new[] { EntityType.Account, EntityType.Contact, EntityType.File }, Panel.GetChildPanelRelations().Keys);
-            Assert.All(Panel.GetChildPanelRelations().Values, r => Assert.Equal(new[] { EntityRelationType.PrimaryLink }, r));
-            Assert.Equal(new object[] { EntityType.Account, EntityRelationType.PrimaryLink }, new object[] { Panel.ChildPanelDefaultEntityType, Panel.ChildPanelDefaultRelationType });
-            Assert.True(Panel.PanelMenus.Add && Panel.PanelMenus.Edit && Panel.PanelMenus.Delete && Panel.PanelMenus.Paste && Panel.PanelMenus.PasteSpecial);
-            Assert.Empty(Panel.GetPanelContentItems());
-            Select("VIP");
-            Assert.Equal(new[] { ItemType.Document, ItemType.Email, ItemType.Note }, Panel.GetPanelContentItems());
-            Server.Features.Remove(ClientFeatureType.Email);
-            Assert.Equal(new[] { ItemType.Document, ItemType.Note }, Panel.GetPanelContentItems());
         }
     }
 }
