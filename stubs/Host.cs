@@ -188,6 +188,7 @@ namespace PELDEBEX.Library.ClientLibrary
             Controls.AddRange(new Control[] { ok, cancel, _name });
             AcceptButton = ok;
             CancelButton = cancel;
+            ActiveControl = _name;
             ClientSize = new System.Drawing.Size(240, 60);
             StartPosition = FormStartPosition.CenterParent;
         }

@@ -253,7 +253,7 @@ namespace PELDEBEX.Client.Entity.Tests
                 if (form == null)
                     return;
                 timer.Dispose();
-                var box = form.Controls.OfType<TextBox>().Single();
+                var box = (TextBox)form.ActiveControl;
                 seen.Add(form.Text + ": " + box.Text);
                 box.Text = name;
                 form.Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
