@@ -1518,9 +1518,9 @@ namespace PELDEBEX.Client.Entity
                 mniNewNote.Caption = LanguageService.GetString(LanguageConstant.MENU_NEW_PORTFOLIO,
                     LanguageService.GetString(LanguageConstant.ITEM_NOTE), ClientEntity.GetEntityName(PanelEntityType, true, true));
 
-                // This item opens a mailing list for the category. It needs system-config rights
-                // and the portfolio mailing-list setting, and it ignores PanelMenus.
-                bbmNewContact.Visibility = Shared.PermissionDB.AllowSystemConfig() && Global.Global.ShowPortfolioMailingList
+                // This item opens a mailing list for the selected category. It needs one selected node,
+                // system-config rights and the portfolio mailing-list setting, and it ignores PanelMenus.
+                bbmNewContact.Visibility = CtrlTreeView.SelectedNodes.Count == 1 && Shared.PermissionDB.AllowSystemConfig() && Global.Global.ShowPortfolioMailingList
                         ? BarItemVisibility.Always : BarItemVisibility.Never;
                 bbmNewContact.Caption = LanguageService.GetString(LanguageConstant.MENU_NEW_CONTACT);
 

@@ -57,7 +57,7 @@ namespace PELDEBEX.Client.Entity
                 // Blocks checking the root or public category when it is shared with users and the
                 // user lacks share permission. Other categories, unshared ones, or users with
                 // AllowShareCategory pass through unchanged.
-                if ((CategoryDB.GetCategoryRoot().CategoryId == category.CategoryId || category.CategoryId == publicCategory.Id)
+                if ((CategoryDB.GetCategoryRoot().CategoryId == category.CategoryId || category.CategoryId == publicCategory?.Id)
                     && itemCategory.SharedToUsers.Count != 0 && !Administration.IsAllowed(Permission.AllowShareCategory))
                 {
                     PELDEBEXMessageBox.Show(this, LanguageService.GetString("Common.Message.59"),

@@ -103,6 +103,9 @@ namespace PELDEBEX.Client.Entity.Tests
             Assert.Equal(new[] { "Public", "Suppliers" }, Ticked(tree));
             Assert.Equal(3, raised);
             Assert.Equal(2, Messages.Count);
+            Server.PublicCategoryId = Guid.Empty;
+            Node(tree, "Prospects").Checked = true;
+            Assert.Equal(new[] { "Prospects", "Public", "Suppliers" }, Ticked(tree));
         }
     }
 }

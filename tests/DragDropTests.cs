@@ -179,6 +179,8 @@ namespace PELDEBEX.Client.Entity.Tests
             Server.AllowSystemConfig = true;
             Global.Global.ShowPortfolioMailingList = true;
             Load(Contact);
+            Panel.ClickItem(ItemButtonType.NewContact);
+            Assert.Empty(HostModule.Performed);
             var menu = Popup("VIP");
             Global.Global.ShowPortfolioMailingList = false;
 
