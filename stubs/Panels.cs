@@ -65,8 +65,6 @@ namespace PELDEBEX.Client.Framework.Main.BusinessPanel
         /// <summary>The host's click on a toolbar item.</summary>
         public void ClickItem(object itemTag) => _ClickItem(itemTag);
 
-        public IDictionary<EntityType, IList<EntityRelationType>> GetChildPanelRelations() => _GetChildPanelRelations();
-
         public IList<ItemType> GetPanelContentItems() =>
             _GetPanelContentItems(CtrlTreeView.ParentEntity, _parentRelation, CtrlTreeView.SelectedEntities);
 
