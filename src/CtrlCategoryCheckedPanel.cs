@@ -30,7 +30,7 @@ namespace PELDEBEX.Client.Entity
 
         public CtrlCategoryCheckedPanel()
         {
-            __InitializeComponent();
+            InitializeVariable();
             RegisterHandlers();
         }
 
@@ -53,7 +53,7 @@ namespace PELDEBEX.Client.Entity
             }
         }
 
-        private void __InitializeComponent()
+        private void InitializeVariable()
         {
             m_categoryComparer = new CategoryComparer();
             this.BorderStyle = BorderStyle.None;

@@ -23,12 +23,12 @@ namespace PELDEBEX.Client.Entity
         public FrmSetCategoryPanel()
         {
             InitializeComponent(); 
-            ___InitializeComponent();
-            __InitializeComponent();
+            __InitializeCategoryPanel();
+            __InitializeEvents();
             this.RegisterHandlers();
         }
 
-        private void ___InitializeComponent()
+        private void __InitializeCategoryPanel()
         {
             ctrlCategoryPanel = new CtrlCategoryCheckedPanel();
             ctrlCategoryPanel.Anchor = ((AnchorStyles.Top | AnchorStyles.Bottom) 
@@ -42,7 +42,7 @@ namespace PELDEBEX.Client.Entity
             __SetResourceText();
         }
 
-        private void __InitializeComponent()
+        private void __InitializeEvents()
         {
             btnCancel.Click += new EventHandler(btnCancel_Click);
             btnOk.Click += new EventHandler(btnOk_Click);
