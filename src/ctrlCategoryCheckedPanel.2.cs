@@ -62,12 +62,8 @@ namespace PELDEBEX.Client.Entity
         /// <returns>类别信息</returns>
         protected override IItemTree _loadItems(IEntityItem rootEntity)
         {
-            IItemTree dataLoad;
-
             // 类别,全加载
-            dataLoad = CategoryDB.Clone(mComparer);
-
-            return dataLoad;
+            return CategoryDB.Clone(mComparer);
         }
 
         /// <summary>
@@ -96,7 +92,7 @@ namespace PELDEBEX.Client.Entity
                 ifEnabled = true;
 
                 // part categories
-                Guid[] categoryIds = EntityRelationDB.ListAllIds(parentEntity.EntityType, parentEntity.Id, PELDEBEX.ServerCluster.Object.EntityType.Category, EntityRelationType.EE_KR__PARENT_CHILD);
+                Guid[] categoryIds = EntityRelationDB.ListAllIds(parentEntity.EntityType, parentEntity.Id, EntityType.Category, EntityRelationType.EE_KR__PARENT_CHILD);
                 List<IEntityItem> allCategory = new List<IEntityItem>();
                 for (int i = 0; i < categoryIds.Length; i++)
                 {

@@ -39,15 +39,15 @@ namespace PELDEBEX.Client.Entity
 
         private void InitEvents()
         {
-            ((TreeControl)CtrlTreeList).BeforeCheck += new CancelNodeEventHandler(CtrlTreeList_BeforeCheck);
-            ((TreeControl)CtrlTreeList).AfterCheck += new NodeEventHandler(m_ctrlTreeList_AfterCheck);
+            CtrlTreeList.BeforeCheck += new CancelNodeEventHandler(CtrlTreeList_BeforeCheck);
+            CtrlTreeList.AfterCheck += new NodeEventHandler(CtrlTreeList_AfterCheck);
         }
 
         private void CtrlTreeList_BeforeCheck(TreeControl tc, CancelNodeEventArgs e)
         {
             if (e.Node == null) return;
 
-            CategoryItem category = (CategoryItem)(object)e.Node;
+            CategoryItem category = (CategoryItem)e.Node;
             // Only a transition from unchecked to checked is guarded; unchecking is never blocked
             // and skips the server reads.
             if (e.Node.Checked == false)
@@ -81,8 +81,7 @@ namespace PELDEBEX.Client.Entity
         {
             // Works on a clone of the category tree sorted by m_comparer, so the shared category
             // cache is not changed by the panel.
-            IItemTree items = CategoryDB.Clone(m_comparer);
-            return items;
+            return CategoryDB.Clone(m_comparer);
         }
 
 
@@ -113,8 +112,7 @@ namespace PELDEBEX.Client.Entity
                         itemList.Add(item);
                 }
 
-                IEntityItem[] items = itemList.ToArray();
-                return items;
+                return itemList.ToArray();
             }
             catch (Exception er)
             {
@@ -125,11 +123,8 @@ namespace PELDEBEX.Client.Entity
             }
         }
 
-        private void m_ctrlTreeList_AfterCheck(TreeControl tc, NodeEventArgs e)
+        private void CtrlTreeList_AfterCheck(TreeControl tc, NodeEventArgs e)
         {
-            // The cast happens before the null check; the result is not used afterwards.
-            CategoryItem category = (CategoryItem)(object)e.Node;
-
             if (e.Node == null)
             {
                 return;
@@ -144,7 +139,7 @@ namespace PELDEBEX.Client.Entity
             }
             catch (Exception err)
             {
-                m_logger.Error("m_ctrlTreeList_AfterCheck -Failed to check node", err);
+                m_logger.Error("CtrlTreeList_AfterCheck -Failed to check node", err);
             }
         }
     }
