@@ -136,10 +136,10 @@ namespace PELDEBEX.Client.Entity
         private void InitializeEvents()
         {
             CtrlTreeView.NodeDrag += DragItem;
-            CtrlTreeView.BeforeCheck += TreeSharedEntities_BeforeCheck;
-            CtrlTreeView.AfterCheck += TreeSharedEntities_AfterCheck;
-            CtrlTreeView.OpenEntities += vw_listBox_OpenEntities;
-            CtrlTreeView.DeleteEntities += vw_listBox_DeleteEntities;
+            CtrlTreeView.BeforeCheck += CtrlTreeView_BeforeCheck;
+            CtrlTreeView.AfterCheck += CtrlTreeView_AfterCheck;
+            CtrlTreeView.OpenEntities += CtrlTreeView_OpenEntities;
+            CtrlTreeView.DeleteEntities += CtrlTreeView_DeleteEntities;
 
             foreach (BarButtonItem btn in _editItemList)
             {
@@ -382,11 +382,11 @@ namespace PELDEBEX.Client.Entity
             if (draggedItem.EntityType == EntityType.Category)
             {
                 var itemRead = ServerProvider.Server.CategoryDB.Read(toItem.CategoryId);
-                var theCategory = ServerProvider.Server.CategoryDB.GetPublicCategory();
+                var publicCategory = ServerProvider.Server.CategoryDB.GetPublicCategory();
                 // The && binds tighter than ||, so this reads: shared to any user OR (a public
                 // category exists AND it is the target).
-                var bRestrictMove = itemRead.SharedToUsers.Count != 0 || theCategory != null &&
-                    toItem.CategoryId == theCategory.Id;
+                var bRestrictMove = itemRead.SharedToUsers.Count != 0 || publicCategory != null &&
+                    toItem.CategoryId == publicCategory.Id;
 
                 // The root category can never be a drop target. A restricted target also needs
                 // Move rights on every dragged entity.
@@ -407,9 +407,9 @@ namespace PELDEBEX.Client.Entity
             else
             {
                 var itemRead = ServerProvider.Server.CategoryDB.Read(toItem.CategoryId);
-                var theCategory = ServerProvider.Server.CategoryDB.GetPublicCategory();
-                var bRestrictMove = itemRead.SharedToUsers.Count != 0 || theCategory != null &&
-                    toItem.CategoryId == theCategory.Id;
+                var publicCategory = ServerProvider.Server.CategoryDB.GetPublicCategory();
+                var bRestrictMove = itemRead.SharedToUsers.Count != 0 || publicCategory != null &&
+                    toItem.CategoryId == publicCategory.Id;
 
                 if (toItem.CategoryId == Shared.CategoryDB.GetCategoryRoot().CategoryId ||
                     (bRestrictMove && !Shared.PermissionDB.IsAuthorized(draggedItem.Entities, AccessRight.Move)))
@@ -420,8 +420,7 @@ namespace PELDEBEX.Client.Entity
                     return;
                 }
 
-                IList<IEntityItem> entities = draggedItem.Entities;
-                InsertEntitiesAsChild(toItem, entities);
+                InsertEntitiesAsChild(toItem, draggedItem.Entities);
             }
         }
 
@@ -489,14 +488,14 @@ namespace PELDEBEX.Client.Entity
             }
         }
 
-        private void InsertEntitiesAsChild(CategoryItem e, IList<IEntityItem> items)
+        private void InsertEntitiesAsChild(CategoryItem toItem, IList<IEntityItem> items)
         {
             // IfChecking stays set while the links are inserted, and the finally block resets it
             // even when the insert throws.
             CtrlTreeView.IfChecking = true;
             try
             {
-                EntityRelation.InsertEntityLinks(this, items, e);
+                EntityRelation.InsertEntityLinks(this, items, toItem);
             }
             finally
             {
@@ -713,19 +712,19 @@ namespace PELDEBEX.Client.Entity
         private void PasteFromClipboard()
         {
             var param = new TreeViewParam(CtrlTreeView.SelectedNode);
-            var dragbj = Facade.GetClipBoardObject(CtrlTreeView, param);
+            var dragObj = Facade.GetClipBoardObject(CtrlTreeView, param);
 
             // A depot item marked Cut is dropped as Cut. Other clipboard drag items use the
             // facade's default action, and OLE files and Outlook attachments are always dropped as
             // Copy.
-            if (dragbj is IDragItem dragItem)
+            if (dragObj is IDragItem dragItem)
             {
                 if (dragItem.DragDropAction == DragDropAction.Cut)
                     Facade.DoDropAction(CtrlTreeView, param, DragDropAction.Cut);
                 else
                     Facade.DoDropAction(CtrlTreeView, param);
             }
-            else if (dragbj is OleFileDragItem || dragbj is OutlookAttachmentDragItem)
+            else if (dragObj is OleFileDragItem || dragObj is OutlookAttachmentDragItem)
             {
                 Facade.DoDropAction(CtrlTreeView, param, DragDropAction.Copy);
             }
@@ -754,8 +753,8 @@ namespace PELDEBEX.Client.Entity
             e.Effect = DragDropEffects.Link;
         }
 
-        private void vw_listBox_OpenEntities(object sender, ISinglePanel panel, IList<IEntityItem> oParentEntities,
-            IEntityItem oSelectItem, ItemType itemType, Item objIg)
+        private void CtrlTreeView_OpenEntities(object sender, ISinglePanel panel, IList<IEntityItem> oParentEntities,
+            IEntityItem oSelectItem, ItemType itemType, Item oItem)
         {
             // Opening or deleting from the list runs the same code as the menu. It only does so
             // when that menu item is currently visible and enabled, so the same permission rules
@@ -766,7 +765,7 @@ namespace PELDEBEX.Client.Entity
             }
         }
 
-        private void vw_listBox_DeleteEntities(object sender, ISinglePanel panel, IList<IEntityItem> oParentEntities,
+        private void CtrlTreeView_DeleteEntities(object sender, ISinglePanel panel, IList<IEntityItem> oParentEntities,
             IEntityItem oSelectedEntity, ItemType itemType, Item oItem)
         {
             if (mniRemove.Visibility == BarItemVisibility.Always && mniRemove.Enabled)
@@ -799,9 +798,9 @@ namespace PELDEBEX.Client.Entity
             // and MoveItem can replace or drop the node.
             var selected = (selectedNodes.Length == 0 ? Guid.Empty : selectedNodes[0].Id) == item.Id;
 
-            var area = (CategoryItem)CtrlTreeView.UpdateItem(item);
-            area.CategoryName = item.Name;
-            area.Path = item.Path;
+            var node = (CategoryItem)CtrlTreeView.UpdateItem(item);
+            node.CategoryName = item.Name;
+            node.Path = item.Path;
 
             var visible = IfVisible;
 
@@ -809,7 +808,7 @@ namespace PELDEBEX.Client.Entity
             // visible.
             if (selected && visible)
             {
-                SelectItems(new []{area});
+                SelectItems(new []{node});
             }
         }
 
@@ -942,17 +941,17 @@ namespace PELDEBEX.Client.Entity
 
         private void AddCategoryLink(object sender, LinkEventArgs e)
         {
-            ObjectEntity catIndentity;
+            ObjectEntity catIdentity;
             ObjectEntity itemIdentity;
 
             if (e.EntityRelation.LeftType == EntityType.Category)
             {
-                catIndentity = new ObjectEntity(EntityType.Category, e.EntityRelation.LeftId);
+                catIdentity = new ObjectEntity(EntityType.Category, e.EntityRelation.LeftId);
                 itemIdentity = new ObjectEntity(e.EntityRelation.RightType, e.EntityRelation.RightId);
             }
             else if (e.EntityRelation.RightType == EntityType.Category)
             {
-                catIndentity = new ObjectEntity(EntityType.Category, e.EntityRelation.RightId);
+                catIdentity = new ObjectEntity(EntityType.Category, e.EntityRelation.RightId);
                 itemIdentity = new ObjectEntity(e.EntityRelation.LeftType, e.EntityRelation.LeftId);
             }
             else
@@ -962,7 +961,7 @@ namespace PELDEBEX.Client.Entity
             // other side of the relation, and it must not be a CategoryGroup view.
             if (e.EntityRelation.Type == EntityRelationType.PrimaryLink)
             {
-                var categoryItem = (CategoryItem)Shared.CommonDB.GetEntityItem(catIndentity);
+                var categoryItem = (CategoryItem)Shared.CommonDB.GetEntityItem(catIdentity);
 
                 if (CtrlTreeView.ParentEntity != null &&
                     CtrlTreeView.ParentEntity.EntityType == EntityType.CategoryGroup)
@@ -1002,18 +1001,18 @@ namespace PELDEBEX.Client.Entity
 
         private void RemoveCategoryLink(object sender, LinkEventArgs e)
         {
-            ObjectEntity itemIndentity;
-            ObjectEntity parentIndentity;
+            ObjectEntity itemIdentity;
+            ObjectEntity parentIdentity;
 
             if (e.EntityRelation.LeftType == EntityType.Category)
             {
-                itemIndentity = new ObjectEntity(EntityType.Category, e.EntityRelation.LeftId);
-                parentIndentity = new ObjectEntity(e.EntityRelation.RightType, e.EntityRelation.RightId);
+                itemIdentity = new ObjectEntity(EntityType.Category, e.EntityRelation.LeftId);
+                parentIdentity = new ObjectEntity(e.EntityRelation.RightType, e.EntityRelation.RightId);
             }
             else if (e.EntityRelation.RightType == EntityType.Category)
             {
-                itemIndentity = new ObjectEntity(EntityType.Category, e.EntityRelation.RightId);
-                parentIndentity = new ObjectEntity(e.EntityRelation.LeftType, e.EntityRelation.LeftId);
+                itemIdentity = new ObjectEntity(EntityType.Category, e.EntityRelation.RightId);
+                parentIdentity = new ObjectEntity(e.EntityRelation.LeftType, e.EntityRelation.LeftId);
             }
             else
                 return;
@@ -1024,7 +1023,7 @@ namespace PELDEBEX.Client.Entity
                 if (CtrlTreeView.ParentEntity == null)
                     return;
 
-                var categoryItem = (CategoryItem)Shared.CommonDB.GetEntityItem(itemIndentity);
+                var categoryItem = (CategoryItem)Shared.CommonDB.GetEntityItem(itemIdentity);
 
                 if (categoryItem == null)
                     return;
@@ -1033,7 +1032,7 @@ namespace PELDEBEX.Client.Entity
                     CtrlTreeView.ParentEntity.EntityType == EntityType.CategoryGroup)
                     return;
 
-                if (!CtrlTreeView.ParentEntity.Entity.Equals(parentIndentity))
+                if (!CtrlTreeView.ParentEntity.Entity.Equals(parentIdentity))
                     return;
 
                 // Same guard as in AddCategoryLink, so unticking here writes nothing back to the
@@ -1057,7 +1056,7 @@ namespace PELDEBEX.Client.Entity
         /// <summary>
         /// Occurs when an item's check state is about to change, allowing user code to abort the operation.
         /// </summary>
-        private void TreeSharedEntities_BeforeCheck(TreeControl sender, CancelNodeEventArgs e)
+        private void CtrlTreeView_BeforeCheck(TreeControl sender, CancelNodeEventArgs e)
         {
             // While _raiseNodeCheckEvent is set, the check comes from a server link event and not
             // from the user. The prompts and permission checks below are skipped.
@@ -1103,9 +1102,9 @@ namespace PELDEBEX.Client.Entity
                 // Linking to a category that is shared to users, or to the public category, needs
                 // Move rights on the parent entity. The root category is always refused.
                 var itemRead = ServerProvider.Server.CategoryDB.Read(item.CategoryId);
-                var theCategory = ServerProvider.Server.CategoryDB.GetPublicCategory();
-                var bRestrictMove = itemRead.SharedToUsers.Count != 0 || theCategory != null &&
-                    item.CategoryId == theCategory.Id;
+                var publicCategory = ServerProvider.Server.CategoryDB.GetPublicCategory();
+                var bRestrictMove = itemRead.SharedToUsers.Count != 0 || publicCategory != null &&
+                    item.CategoryId == publicCategory.Id;
 
                 if (item.CategoryId == Shared.CategoryDB.GetCategoryRoot().CategoryId ||
                     (bRestrictMove &&
@@ -1147,7 +1146,7 @@ namespace PELDEBEX.Client.Entity
         /// <summary>
         /// Occurs when the value of a node's check state has changed, relate node event arguments.
         /// </summary>
-        private void TreeSharedEntities_AfterCheck(TreeControl sender, NodeEventArgs e)
+        private void CtrlTreeView_AfterCheck(TreeControl sender, NodeEventArgs e)
         {
             // A check that CheckItem makes for a server link event is already stored on the
             // server. Returning here keeps it from being inserted or deleted a second time.
@@ -1186,7 +1185,7 @@ namespace PELDEBEX.Client.Entity
             }
             catch (Exception ex)
             {
-                Logger.LogError(ex, "PELDEBEX.Client.Entity CtrlCategoryPanel.TreeSharedEntities_AfterCheck Exception");
+                Logger.LogError(ex, "PELDEBEX.Client.Entity CtrlCategoryPanel.CtrlTreeView_AfterCheck Exception");
 
                 PELDEBEXMessageBox.Show(LanguageService.GetString(LanguageConstant.MSG_OPERATION_FAIL),
                     LanguageService.GetString(LanguageConstant.TITLE_OPERATION_ITEM), MessageBoxButtons.OK,
@@ -1230,7 +1229,7 @@ namespace PELDEBEX.Client.Entity
             }
             catch (EntityReferenceException exc)
             {
-                Logger.LogError(exc, $"PELDEBEX.Client.Entity CtrlCategoryPanel exception");
+                Logger.LogError(exc, "PELDEBEX.Client.Entity CtrlCategoryPanel exception");
 
                 var msg = LanguageService.GetString(LanguageConstant.MSG_INVAILD_DELETE, Config.EntityName.Category.ToLower());
                 var title = LanguageService.GetString(LanguageConstant.TITLE_DELETE_CATEGORY);
@@ -1239,7 +1238,7 @@ namespace PELDEBEX.Client.Entity
             }
             catch (Exception exc)
             {
-                Logger.LogError(exc, $"PELDEBEX.Client.Entity CtrlCategoryPanel exception");
+                Logger.LogError(exc, "PELDEBEX.Client.Entity CtrlCategoryPanel exception");
 
                 var msg = LanguageService.GetString(LanguageConstant.MSG_NO_DELETE_CATEGORY, Config.EntityName.Category.ToLower());
                 var title = LanguageService.GetString(LanguageConstant.TITLE_DELETE_CATEGORY);
